@@ -80,9 +80,6 @@ namespace System.Data.OleDb
             };
             int[] select = m.Groups[2].Value.Split(',').Select(n => column(n.Trim())).ToArray();
             string[] conditions = Regex.Split(m.Groups[4].Value, @"\s+AND\s+", RegexOptions.IgnoreCase);
-            if (conditions.Length != parameters01.values01.Count) {
-                throw new InvalidOperationException("No value given for one or more required parameters.");
-            }
             IEnumerable<string[]> found = rows;
             for (int p = 0; p < conditions.Length; p++) {
                 Match c = like01.Match(conditions[p].Trim());
