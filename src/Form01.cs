@@ -76,7 +76,8 @@ class Form01 : Form
         MenuItem shita01_03 = new MenuItem("-");
         MenuItem shita01_04 = new MenuItem("印刷(&P)", new EventHandler(print01), Shortcut.CtrlP);
         MenuItem shita01_05 = new MenuItem("-");
-        MenuItem shita01_06 = new MenuItem("終了(&X)", new EventHandler(end_Click), Shortcut.CtrlX);
+        // No Ctrl+X shortcut: the menu would take the key before the text box, which cuts with it.
+        MenuItem shita01_06 = new MenuItem("終了(&X)", new EventHandler(end_Click));
 
         MenuItem men01 = new MenuItem("ファイル(&F)");
         men01.MenuItems.Add(shita01_00);
@@ -202,6 +203,9 @@ class Form01 : Form
                 if (str1.Length >= 20000) { break;}
                 
             }
+            // The reader and command are released, so no cursor stays open on conn01.
+            reader01.Close();
+            command01.Dispose();
         } 
         catch (Exception ex) {
             // A query error is shown in the text box instead of the results, followed by the
@@ -279,13 +283,15 @@ class Form01 : Form
     }
 
     void Form01_FormClosing(object sender, FormClosingEventArgs e) {
-        // The connection is closed first. Then the current bounds are saved for the next start.
+        // The connection is closed first. Then the current bounds are saved for the next start; a
+        // minimized window reports off-screen bounds, so the bounds it is restored to are saved.
         conn01.Close();
         data01 dt = new data01 ();
-        dt.top01    = Top;
-        dt.left01   = Left;
-        dt.width01  = Width;
-        dt.height01 = Height;
+        Rectangle rc01 = (WindowState == FormWindowState.Minimized) ? RestoreBounds : Bounds;
+        dt.top01    = rc01.Top;
+        dt.left01   = rc01.Left;
+        dt.width01  = rc01.Width;
+        dt.height01 = rc01.Height;
         XmlSerializer serializer = new XmlSerializer (typeof (data01));
         // FileMode.Create replaces any earlier settings file.
         FileStream fs = new FileStream ("argtemp01.xml", FileMode.Create);

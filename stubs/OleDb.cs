@@ -60,6 +60,10 @@ namespace System.Data.OleDb
             conn01 = connection;
         }
 
+        // The rows are read into memory, so there is nothing to release.
+        public void Dispose() {
+        }
+
         public OleDbParameterCollection Parameters {
             get { return parameters01; }
         }
@@ -149,6 +153,11 @@ namespace System.Data.OleDb
 
         public bool Read() {
             return ++row01 < rows01.Count;
+        }
+
+        // After Close, Read finds no more rows.
+        public void Close() {
+            rows01.Clear();
         }
 
         public int FieldCount {

@@ -135,4 +135,16 @@ public class Form01Tests
         Menu(form, "end_Click");
         Assert.Equal(new System.Drawing.Rectangle(60, 80, 500, 400), new Form01().Bounds);
     }
+
+    [Fact]
+    public void Ctrl_X_in_the_text_box_does_not_exit() {
+        Form01 form = new Form01();
+        form.Show();
+        TextBox box = Box(form);
+        box.Text = "100\r\n計 0 件";
+        box.Select(0, 3);
+        object[] args = { Message.Create(box.Handle, 0x100, (IntPtr)Keys.X, IntPtr.Zero), Keys.Control | Keys.X };
+        typeof(TextBox).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, args);
+        Assert.False(form.IsDisposed);
+    }
 }
